@@ -190,11 +190,10 @@ namespace PDN.Analysis.SPDN.Handlers
                 rewardOption.Instantaneous = options.Contains("inst");
                 rewardOption.Accumulated = options.Contains("acc");
 
-                if (match.Groups.Count > 3)
+                if (match.Groups[3].Success)
                 {
                     // Strips the parentheses and splits on commas: "(p,q)" gives {"p","q"}; an
-                    // unmatched group yields an empty value and Substring with length -2 throws,
-                    // so this relies on the group having matched.
+                    // unmatched group is skipped, leaving the set empty.
                     rewardOption.SensitivityVariables = new HashSet<string>(match.Groups[3].Value.Substring(1, match.Groups[3].Value.Length - 2).Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
                 }
             }
@@ -246,14 +245,14 @@ namespace PDN.Analysis.SPDN.Handlers
         /// <summary>
         /// Loads the reward options.
         /// </summary>
-        /// <param name="modelName">Name of the model.</param>
+        /// <param name="modelName">The model path without its extension.</param>
         /// <param name="net">The net.</param>
         /// <param name="config">The configuration.</param>
         /// <returns>The list of reward options.</returns>
         private List<RewardOptions> LoadRewardOptions(string modelName, PetriNet net, IAnalysisConfiguration config)
         {
-            // The ".rew" file is looked up from the bare model name, so it is resolved against the
-            // current directory rather than the model's folder.
+            // The ".rew" file is looked up from the model path without its extension, so it is
+            // found beside the model, as the ".conf" and ".pt" files are.
             if (File.Exists(modelName + ".rew"))
             {
                 // One reward setting per line; the first invalid line throws and aborts loading of
@@ -588,7 +587,7 @@ namespace PDN.Analysis.SPDN.Handlers
                     var config = this.LoadConfigurationForModel(modelFile, options.ConfigurationFile);
                     config.Partitions = this.LoadPartitionDefinition(modelFile, net);
 
-                    var rewards = this.LoadRewardOptions(modelName, net, config);
+                    var rewards = this.LoadRewardOptions(Path.ChangeExtension(modelFile, null), net, config);
 
                     IProgressReporter reporter;
                     // The detailed observer is created only in benchmark mode, where
