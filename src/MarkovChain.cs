@@ -166,7 +166,8 @@ namespace PDN.Analysis.Common.Algorithm
                 }
 
                 this.Debug(string.Format("Step {0}: remaining weight {1}", k, 1 - cumulative));
-                if (k >= rate * time && 1 - cumulative < this.Precision)
+                // Past the mode, a weight that underflows ends the sum even when rounding keeps 1 - W_k above the precision.
+                if (k >= rate * time && (1 - cumulative < this.Precision || weight == 0))
                 {
                     return instantaneous;
                 }
