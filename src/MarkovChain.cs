@@ -150,6 +150,7 @@ namespace PDN.Analysis.Common.Algorithm
         {
             var rate = this.UniformizationRate;
             var all = Enumerable.Range(0, p.Length).ToArray();
+            var zero = new double[p.Length];
             var instantaneous = new double[p.Length];
             accumulated = new double[p.Length];
             var logWeight = -rate * time;
@@ -172,7 +173,7 @@ namespace PDN.Analysis.Common.Algorithm
                     return instantaneous;
                 }
 
-                this.Sweep(p, new double[p.Length], all, true);
+                this.Sweep(p, zero, all, true);
                 logWeight += Math.Log(rate * time) - Math.Log(k + 1);
             }
         }
