@@ -188,7 +188,7 @@ namespace PDN.Analysis.Common.Algorithm
         /// <returns>The largest change.</returns>
         private double Sweep(double[] x, double[] b, int[] states, bool power)
         {
-            var next = new double[states.Length];
+            var next = power ? new double[states.Length] : null;
             var change = 0.0;
             for (var k = 0; k < states.Length; k++)
             {
@@ -199,11 +199,15 @@ namespace PDN.Analysis.Common.Algorithm
                     flow += x[source] * rate;
                 }
 
-                next[k] = power ? x[j] + ((flow - (x[j] * this.exitRates[j]) - b[j]) / this.UniformizationRate) : (flow - b[j]) / this.exitRates[j];
-                change = Math.Max(change, Math.Abs(next[k] - x[j]));
-                if (!power)
+                var value = power ? x[j] + ((flow - (x[j] * this.exitRates[j]) - b[j]) / this.UniformizationRate) : (flow - b[j]) / this.exitRates[j];
+                change = Math.Max(change, Math.Abs(value - x[j]));
+                if (power)
                 {
-                    x[j] = next[k];
+                    next[k] = value;
+                }
+                else
+                {
+                    x[j] = value;
                 }
             }
 
