@@ -383,10 +383,11 @@ namespace PDN.Analysis.SPDN.Handlers
 
             try
             {
-                // The output directory is stored relative to the working directory;
-                // MakeRelativeUri yields a URI-escaped path.
-                var full = new Uri(Path.GetFullPath(options.OutputDirectoryPath));
-                var download = new Uri(Environment.CurrentDirectory);
+                // The output directory is stored relative to the working directory; both end in a
+                // separator so that they are compared as folders. MakeRelativeUri yields a
+                // URI-escaped path.
+                var full = new Uri(Path.GetFullPath(options.OutputDirectoryPath) + Path.DirectorySeparatorChar);
+                var download = new Uri(Environment.CurrentDirectory + Path.DirectorySeparatorChar);
                 var relative = download.MakeRelativeUri(full).ToString();
 
                 using (var outputFile = File.CreateText(outputPath))
@@ -476,7 +477,7 @@ namespace PDN.Analysis.SPDN.Handlers
                     outputFile.WriteLine("(SELECT Value FROM _Variables WHERE Name = 'MachineId' LIMIT 1), " +
                         $"{DateTime.Now.ToString("yyyyMMddHHmmssfff")}, " +
                         $"'{Escape(relative)}', {(observer.IsSuccessful ? observer.MemoryPeak.ToString() : "NULL")}, " +
-                        $"'{(observer.IsSuccessful ? "NULL" : Escape(observer.ErrorMessage))}';");
+                        $"{Null(observer.IsSuccessful ? null : observer.ErrorMessage)};");
                     outputFile.WriteLine("/**/");
 
                     ///* Saving the key */
@@ -804,8 +805,8 @@ namespace PDN.Analysis.SPDN.Handlers
                     {
                         if (result.ErrorMessage != null)
                         {
-                            // A failed calculation prints nothing, so the client gets no result
-                            // line for that round.
+                            // A failed calculation answers the round with an error line.
+                            Console.WriteLine(string.Format("ERROR: An error occured while calculating measures on {0}: {1}", modelFile, result.ErrorMessage));
                             continue;
                         }
                     }

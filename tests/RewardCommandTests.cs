@@ -138,6 +138,9 @@ namespace Spn.Tests
             Assert.Equal(1.268571, double.Parse(round[3], CultureInfo.InvariantCulture), 6);
             Assert.Equal(0.733333, double.Parse(lines[6].Split('=')[1], CultureInfo.InvariantCulture), 6);
             Assert.Equal("ERROR: Unknown parameter: foo", lines[7]);
+
+            (_, output) = this.Run("lambda=1\n<Jobs>[inst]\n", "reward", "-i", "-c", this.File("few.csv", "MaxIterations;3"), Example);
+            Assert.Contains("OK\nOK\nOK\nERROR: ", output.Replace("\r", string.Empty));
         }
 
         [Fact]
@@ -169,7 +172,7 @@ namespace Spn.Tests
 
             Assert.Equal("1|1|1", Query("SELECT (SELECT COUNT(*) FROM Machine), (SELECT COUNT(*) FROM Model), (SELECT COUNT(*) FROM Config)"));
             Assert.Equal("mm1k|3|4", Query("SELECT FamilyName, Scale, States FROM Model"));
-            Assert.Equal("2", Query("SELECT COUNT(*) FROM Run"));
+            Assert.Equal("2|0", Query("SELECT COUNT(*), COUNT(Error) FROM Run"));
             Assert.Equal("Jobs|0.733333,Throughput|0.933333,ResponseTime|0.785714", Query("SELECT Reward, ROUND(Value, 6) FROM Result WHERE RunId = 2"));
             Assert.Equal("Converter,StateSpace,Generator,Analysis,Total", Query("SELECT Stage FROM ExecutionTime WHERE RunId = 1"));
             Assert.Equal("ExplicitStateSpace|SUCCESS,GaussSeidel|SUCCESS", Query("SELECT Algorithm, Outcome FROM AlgorithmExecution WHERE RunId = 1 ORDER BY SequenceNumber"));
