@@ -395,13 +395,11 @@ namespace PDN.Analysis.SPDN.Handlers
                     // Null when there is no inner algorithm; otherwise true when an inner
                     // iteration limit is configured.
                     bool? isIteration = config.InnerAlgorithmType != null ? (bool?)(config.InnerMaxIterations != null) : null;
-                    ///* For storing the foreign keys */
                     outputFile.WriteLine("/*For storing the foreign keys*/");
                     // The script keeps generated ids in this temporary table so later inserts can
                     // reference rows created or found earlier in the same script.
                     outputFile.WriteLine("CREATE TEMP TABLE IF NOT EXISTS _Variables(Name TEXT PRIMARY KEY, Value INTEGER);");
 
-                    ///* Insert Machine row if not exists */
                     outputFile.WriteLine("/* Insert Machine row if not exists */");
                     // Insert-if-absent followed by a lookup with the same filter makes rerunning
                     // the script reuse existing Machine, Model and Config rows instead of
@@ -412,7 +410,6 @@ namespace PDN.Analysis.SPDN.Handlers
                         $"AND Threads = {observer.NumberOfLogicalProcessors} AND Memory = {observer.TotalMemoryInBytes});");
                     outputFile.WriteLine("/**/");
 
-                    ///* Saving the key */
                     outputFile.WriteLine("/* Saving the key */");
                     outputFile.WriteLine("INSERT OR REPLACE INTO _Variables(Name, Value)");
                     // The lookup filter must match the insert's NOT EXISTS filter exactly,
@@ -421,7 +418,6 @@ namespace PDN.Analysis.SPDN.Handlers
                         $"AND Threads = {observer.NumberOfLogicalProcessors} AND Memory = {observer.TotalMemoryInBytes} LIMIT 1;");
                     outputFile.WriteLine("/**/");
 
-                    /* Insert Model row if not exists */
                     outputFile.WriteLine("/* Insert Model row if not exists */");
                     outputFile.WriteLine("INSERT INTO Model(Name, FamilyName, Scale, States) ");
                     outputFile.WriteLine($"SELECT '{Escape(modelName)}', {Null(name)}, {NullLit(familySize)}, {observer.StateSpaceSize}");
@@ -431,14 +427,12 @@ namespace PDN.Analysis.SPDN.Handlers
                         $"AND Scale {Comp(familySize)} AND States = {observer.StateSpaceSize});");
                     outputFile.WriteLine("/**/");
 
-                    ///* Saving the key */
                     outputFile.WriteLine("/* Saving the key */");
                     outputFile.WriteLine("INSERT OR REPLACE INTO _Variables(Name, Value)");
                     outputFile.WriteLine($"SELECT 'ModelId', ModelId FROM Model WHERE Name = '{Escape(modelName)}' AND FamilyName {Comp(name)} " +
                         $"AND Scale {Comp(familySize)} AND States = {observer.StateSpaceSize} LIMIT 1;");
                     outputFile.WriteLine("/**/");
 
-                    /* Insert Config row if not exists */
                     outputFile.WriteLine("/* Insert Config row if not exists */");
                     outputFile.WriteLine("INSERT INTO Config(Name, StateSpace, Generator, GeneratorConfig, Analysis, AnalysisConfig, Algorithm, InnerAlgorithm, InnerIteration, Sensitivity) ");
                     outputFile.WriteLine($"SELECT '{Escape(configName)}','{config.StateSpaceType}', {Null(config.GeneratorType)}, " +
@@ -455,7 +449,6 @@ namespace PDN.Analysis.SPDN.Handlers
                         $"AND InnerIteration {Comp(isIteration)} AND Sensitivity {Comp(config.SensitivityAlgorithm)});");
                     outputFile.WriteLine("/**/");
 
-                    ///* Saving the key */
                     outputFile.WriteLine("/* Saving the key */");
                     outputFile.WriteLine("INSERT OR REPLACE INTO _Variables(Name, Value)");
                     outputFile.WriteLine($"SELECT 'ConfigId', ConfigId FROM Config WHERE StateSpace {Comp(config.StateSpaceType)} " +
@@ -467,7 +460,6 @@ namespace PDN.Analysis.SPDN.Handlers
                         $"AND InnerIteration {Comp(isIteration)} AND Sensitivity {Comp(config.SensitivityAlgorithm)} LIMIT 1;");
                     outputFile.WriteLine("/**/");
 
-                    /* Insert Run information*/
                     outputFile.WriteLine("/* Insert Run information*/");
                     // Run reads the three saved ids back from _Variables, so this insert must come
                     // after all three lookups.
@@ -480,7 +472,6 @@ namespace PDN.Analysis.SPDN.Handlers
                         $"{Null(observer.IsSuccessful ? null : observer.ErrorMessage)};");
                     outputFile.WriteLine("/**/");
 
-                    ///* Saving the key */
                     outputFile.WriteLine("/* Saving the key */");
                     outputFile.WriteLine("INSERT OR REPLACE INTO _Variables(Name, Value)");
                     // last_insert_rowid must be read right after the Run insert, before any other
@@ -658,7 +649,6 @@ namespace PDN.Analysis.SPDN.Handlers
                         // 3.
                         if (!string.IsNullOrWhiteSpace(options.ConfigurationFile))
                         {
-                            /* this is the read workflow cannot continue with batch mode */
                             i++;
                             for (; i < models.Count; i++)
                             {
