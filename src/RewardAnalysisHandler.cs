@@ -245,19 +245,19 @@ namespace PDN.Analysis.SPDN.Handlers
         /// <summary>
         /// Loads the reward options.
         /// </summary>
-        /// <param name="modelName">The model path without its extension.</param>
+        /// <param name="modelPath">The model path without its extension.</param>
         /// <param name="net">The net.</param>
         /// <param name="config">The configuration.</param>
         /// <returns>The list of reward options.</returns>
-        private List<RewardOptions> LoadRewardOptions(string modelName, PetriNet net, IAnalysisConfiguration config)
+        private List<RewardOptions> LoadRewardOptions(string modelPath, PetriNet net, IAnalysisConfiguration config)
         {
             // The ".rew" file is looked up from the model path without its extension, so it is
             // found beside the model, as the ".conf" and ".pt" files are.
-            if (File.Exists(modelName + ".rew"))
+            if (File.Exists(modelPath + ".rew"))
             {
                 // One reward setting per line; the first invalid line throws and aborts loading of
                 // all rewards for this model.
-                return new List<RewardOptions>(File.ReadAllLines(modelName + ".rew").Select(l => this.ProcessRewardLine(l, net, config)));
+                return new List<RewardOptions>(File.ReadAllLines(modelPath + ".rew").Select(l => this.ProcessRewardLine(l, net, config)));
             }
             else
             {
@@ -387,8 +387,8 @@ namespace PDN.Analysis.SPDN.Handlers
                 // separator so that they are compared as folders. MakeRelativeUri yields a
                 // URI-escaped path.
                 var full = new Uri(Path.GetFullPath(options.OutputDirectoryPath) + Path.DirectorySeparatorChar);
-                var download = new Uri(Environment.CurrentDirectory + Path.DirectorySeparatorChar);
-                var relative = download.MakeRelativeUri(full).ToString();
+                var workingDirectory = new Uri(Environment.CurrentDirectory + Path.DirectorySeparatorChar);
+                var relative = workingDirectory.MakeRelativeUri(full).ToString();
 
                 using (var outputFile = File.CreateText(outputPath))
                 {
@@ -725,7 +725,7 @@ namespace PDN.Analysis.SPDN.Handlers
                         // Values are parsed with invariant culture, so "0.5" is read the same on
                         // every locale; a pair without "=" or a duplicate name is a parameter
                         // error.
-                        values = sensitivityValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(pv => pv.Split('=')).ToDictionary(pvaKey => pvaKey[0], pvaValue => double.Parse(pvaValue[1], System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture));
+                        values = sensitivityValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(pv => pv.Split('=')).ToDictionary(pair => pair[0], pair => double.Parse(pair[1], System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture));
                     }
                     catch (Exception e)
                     {
