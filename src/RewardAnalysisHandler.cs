@@ -315,7 +315,7 @@ namespace PDN.Analysis.SPDN.Handlers
             }
             else
             {
-                return $"NULL";
+                return "NULL";
             }
         }
 
@@ -333,7 +333,7 @@ namespace PDN.Analysis.SPDN.Handlers
             }
             else
             {
-                return $"NULL";
+                return "NULL";
             }
         }
 
@@ -370,7 +370,7 @@ namespace PDN.Analysis.SPDN.Handlers
                 try
                 {
                     var size = FamilySizeRegex.Match(modelName).Groups[1].Value;
-                    familySize = int.Parse(size, System.Globalization.NumberStyles.Any);
+                    familySize = int.Parse(size, NumberStyles.Any);
                     name = modelName.Substring(0, modelName.IndexOf("["));
                 }
                 catch (Exception e)
@@ -394,7 +394,7 @@ namespace PDN.Analysis.SPDN.Handlers
                 {
                     // Null when there is no inner algorithm; otherwise true when an inner
                     // iteration limit is configured.
-                    bool? isIteration = config.InnerAlgorithmType != null ? (bool?)(config.InnerMaxIterations != null) : null;
+                    bool? isIteration = config.InnerAlgorithmType != null ? config.InnerMaxIterations != null : null;
                     outputFile.WriteLine("/*For storing the foreign keys*/");
                     // The script keeps generated ids in this temporary table so later inserts can
                     // reference rows created or found earlier in the same script.
@@ -725,7 +725,7 @@ namespace PDN.Analysis.SPDN.Handlers
                         // Values are parsed with invariant culture, so "0.5" is read the same on
                         // every locale; a pair without "=" or a duplicate name is a parameter
                         // error.
-                        values = sensitivityValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(pv => pv.Split('=')).ToDictionary(pair => pair[0], pair => double.Parse(pair[1], System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture));
+                        values = sensitivityValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(pv => pv.Split('=')).ToDictionary(pair => pair[0], pair => double.Parse(pair[1], NumberStyles.Any, CultureInfo.InvariantCulture));
                     }
                     catch (Exception e)
                     {
