@@ -469,7 +469,7 @@ namespace PDN.Analysis.SPDN.Handlers
                     outputFile.WriteLine("(SELECT Value FROM _Variables WHERE Name = 'MachineId' LIMIT 1), " +
                         $"{DateTime.Now.ToString("yyyyMMddHHmmssfff")}, " +
                         $"'{Escape(relative)}', {(observer.IsSuccessful ? observer.MemoryPeak.ToString() : "NULL")}, " +
-                        $"{Null(observer.IsSuccessful ? null : observer.ErrorMessage)};");
+                        $"{Null(observer.ErrorMessage)};");
                     outputFile.WriteLine("/**/");
 
                     outputFile.WriteLine("/* Saving the key */");
